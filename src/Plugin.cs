@@ -336,12 +336,17 @@ namespace ValheimModsFrench
                     if (prefab == null) continue;
                     var componentType = ResolveType(kind == "Piece" ? "Piece" : "ItemDrop");
                     if (componentType == null) continue;
-                    var component = prefab.GetComponent(componentType);
+                    object component = prefab.GetComponent(componentType);
                     // For items the translatable strings are on ItemData.m_shared, not on the
                     // ItemDrop component itself.
                     if (kind == "Item") component = Member(Member(component, "m_itemData"), "m_shared");
                     if (kind == "Item") RegisterItemData(component);
-                    else foreach (var key in new[] { "m_name", "m_description" }) RegisterAttributed(Member(component, key) as string);
+                    else foreach (var key in new[] { "m_name", "m_description" })
+                    {
+                        var text = Member(component, key) as string;
+                        // A piece's placeholder description is skipped, as in the build tables.
+                        if (key == "m_name" || !Placeholder(text, prefab)) RegisterAttributed(text);
+                    }
                 }
             }
         }
@@ -1135,14 +1140,15 @@ namespace ValheimModsFrench
                     if (piece == null) continue;
                     RegisterAttributed(Member(piece, "m_name") as string);
                     var description = Member(piece, "m_description") as string;
-                    // Skip placeholder descriptions: the prefab name or a token-like identifier.
-                    if (description == prefab.name ||
-                        !string.IsNullOrEmpty(description) && Regex.IsMatch(description, "^(?:[A-Za-z0-9]+_){2,}[A-Za-z0-9]+$"))
-                        continue;
+                    if (Placeholder(description, prefab)) continue;
                     RegisterAttributed(description);
                 }
             }
         }
+
+        /// <summary>Placeholder descriptions: the prefab name or a token-like identifier.</summary>
+        private static bool Placeholder(string description, GameObject prefab) => description == prefab.name ||
+            !string.IsNullOrEmpty(description) && Regex.IsMatch(description, "^(?:[A-Za-z0-9]+_){2,}[A-Za-z0-9]+$");
 
         private void TranslateItemComponent(Component component, List<string> visible)
         {
