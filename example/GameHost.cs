@@ -212,7 +212,7 @@ namespace ValheimModsFrench.Example
             {
                 var gui = InventoryGui.instance;
                 recipes[second % recipes.Count].text.After = gui.m_recipeName.text + " | " + gui.m_recipeDecription.text + " | " +
-                    gui.m_availableRecipes[0].InterfaceElement.GetComponentsInChildren(typeof(TMP_Text), false).Cast<TMP_Text>().First().text;
+                    gui.m_availableRecipes[0].InterfaceElement.transform.GetChild(0).GetComponent<TMP_Text>().text;
             }
             second++;
         }
