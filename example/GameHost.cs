@@ -1,5 +1,5 @@
 // The example host: does BepInEx's and the game's part for a game folder. It roots Paths at the folder,
-// loads the AutoTranslator stand-in, the mods and this plugin through the Chainloader, has the game load
+// loads the AutoTranslator stand-in, the mods and this plugin through the Chainloader, then has the game load
 // localization.csv in French, then plays what shown.txt lists, one simulated second at a time.
 using System;
 using System.Collections.Generic;
@@ -41,8 +41,6 @@ namespace ValheimModsFrench.Example
         public GameHost(string root)
         {
             Paths.SetGameRoot(root);
-            Localization.m_localizationSettings.Localizations.Clear();
-            Localization.m_localizationSettings.Localizations.Add(new TextAsset(File.ReadAllText(Path.Combine(root, "localization.csv"))));
             Chainloader.Load(typeof(AutoTranslatorPlugin), typeof(Jotunn.Main), typeof(StoreAndCraftPlugin),
                 typeof(WorkbenchesPlusPlugin), typeof(AzuEPI.AzuEPIPlugin), typeof(Equipment.EquipmentPlugin),
                 typeof(Gizmo.GizmoPlugin), typeof(Plugin));
@@ -53,6 +51,7 @@ namespace ValheimModsFrench.Example
             hammer = Item("Hammer", "$item_hammer", "$item_hammer_description");
             hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = new PieceTable();
             ObjectDB.instance.m_items.Add(hammer);
+            Localization.m_localizationSettings.Localizations.Add(new TextAsset(File.ReadAllText(Path.Combine(root, "localization.csv"))));
             Localization.instance.SetLanguage("French");
             foreach (var line in File.ReadAllLines(Path.Combine(root, "shown.txt")))
             {

@@ -49,6 +49,7 @@ namespace ValheimModsFrench.Tests
             policy.ModLiterals.Clear();
             policy.NativeLiteralFrench.Clear();
             Settings.IsShutdown = false;
+            Localization.m_localizationSettings.Localizations.Clear();
             Console.SetOut(log);
             Host = new GameHost(Root);
             return this;

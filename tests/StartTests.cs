@@ -50,6 +50,19 @@ namespace ValheimModsFrench.Tests
         }
 
         [Fact]
+        public void TheNativeTableIsAlsoReadFromTheLocalizationSettings()
+        {
+            using var game = new Game();
+            var csv = File.ReadAllText(Path.Combine(game.Root, "localization.csv"));
+            game.Edit("localization.csv", text => string.Join("\r\n", text.Split("\r\n").Take(50)) + "\r\n");
+            Seconds(game.Start(), 1);
+            Localization.m_localizationSettings.Localizations.Add(new UnityEngine.TextAsset(csv));
+            Seconds(game, 2);
+            Assert.Contains("Protection native prête : 106 clés", game.Log);
+            Assert.Equal("Réglages", game.Snapshot()[SettingsWord]);
+        }
+
+        [Fact]
         public void AnUnreadableCacheIsKeptWithAWarning()
         {
             using var game = new Game();
