@@ -183,12 +183,12 @@ namespace ValheimModsFrench.Example
                     Jotunn.Managers.PieceManager.Instance.AddPiece(new CustomPiece(piece.gameObject));
                     pieces.Add((piece, text));
                     text.Show = () => { if (pieces[second % pieces.Count].piece == piece) Hud.instance.SetupPieceInfo(piece); };
-                    text.Read = () => text.After ?? "";
+                    text.Read = () => text.After;
                     break;
                 case "recipe":
                     var recipe = Item(f[1], f[2], f[3]);
                     recipes.Add((recipe.GetComponent<ItemDrop>(), text));
-                    text.Read = () => text.After ?? "";
+                    text.Read = () => text.After;
                     break;
                 default: throw new InvalidDataException("Unknown kind of shown text: " + text.Kind);
             }
