@@ -13,17 +13,15 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute
     {
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
+        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; }
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
-        public BepInDependency(string guid) { DependencyGUID = guid; }
-        public string DependencyGUID { get; }
+        public BepInDependency(string guid) { }
     }
 
     /// <summary>Folders of the game the host names: config is BepInEx/config under it.</summary>

@@ -30,7 +30,6 @@ namespace UnityEngine
     {
         private static readonly Dictionary<string, string> Values = new Dictionary<string, string>();
         public static string GetString(string key, string defaultValue) => Values.TryGetValue(key, out var value) ? value : defaultValue;
-        public static void SetString(string key, string value) => Values[key] = value;
     }
 
     public class TextAsset : Object
