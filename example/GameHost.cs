@@ -94,15 +94,16 @@ namespace ValheimModsFrench.Example
             return root;
         }
 
-        private static TMP_Text Label(Transform parent, string name, float y)
+        private static RectTransform Node(Transform parent, string name, float y)
         {
-            var label = new GameObject(name, typeof(RectTransform));
-            label.transform.SetParent(parent);
-            var rect = (RectTransform)label.transform;
-            rect.rect = new Rect(0, 0, 200, 20);
-            rect.position = new Vector3(0, y, 0);
-            return label.AddComponent<TMP_Text>();
+            var node = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
+            node.SetParent(parent);
+            node.rect = new Rect(0, 0, 200, 20);
+            node.position = new Vector3(0, y, 0);
+            return node;
         }
+
+        private static TMP_Text Label(Transform parent, string name, float y) => Node(parent, name, y).gameObject.AddComponent<TMP_Text>();
 
         private void Setup(ShownText text, string[] f)
         {
@@ -148,13 +149,13 @@ namespace ValheimModsFrench.Example
                     float y = 0;
                     if (name.EndsWith(" (input)"))
                     {
-                        parent = Label(parent, name.Substring(0, name.Length - 8), 0).transform;
+                        parent = Node(parent, name.Substring(0, name.Length - 8), 0);
                         parent.gameObject.AddComponent<TMP_InputField>();
                         name = "Text";
                     }
                     else if (name.EndsWith(" (masked)"))
                     {
-                        parent = Label(parent, "Viewport", 0).transform;
+                        parent = Node(parent, "Viewport", 0);
                         ((RectTransform)parent).rect = new Rect(0, 0, 400, 300);
                         parent.gameObject.AddComponent<RectMask2D>();
                         name = name.Substring(0, name.Length - 9);
