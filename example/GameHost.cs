@@ -217,10 +217,12 @@ namespace ValheimModsFrench.Example
             second++;
         }
 
-        /// <summary>Plays seconds until the plugin's queue is empty, at least three, at most the bound.</summary>
+        /// <summary>Plays seconds until the plugin's queue is empty, at least three, at most the bound; then, as the last
+        /// answer lands after that second's texts were shown, shows them once more, each piece and recipe in turn.</summary>
         public void Run(int bound = 900)
         {
             do Second(); while (second < bound && (second < 3 || Pending > 0));
+            for (var turn = Math.Max(1, Math.Max(pieces.Count, recipes.Count)); turn > 0; turn--) Second();
         }
 
         public void SetLanguage(string language)
