@@ -500,14 +500,24 @@ namespace ValheimModsFrench
         private void Awake()
         {
             Instance = this;
-            diskCache = new PersistentTranslationCache(Path.Combine(Paths.ConfigPath,
-                "ValheimModsFrench", "cache", "fr.xml"));
+            var cachePath = Path.Combine(Paths.ConfigPath, "ValheimModsFrench", "cache", "fr.xml");
+            diskCache = new PersistentTranslationCache(cachePath);
             try
             {
                 diskCache.Load();
                 Logger.LogInfo("Cache persistant : " + diskCache.Count + " traductions chargees.");
             }
-            catch (Exception ex) { Logger.LogWarning("Cache illisible, fichier conserve : " + ex.Message); }
+            catch (Exception ex)
+            {
+                // The unreadable file is copied outside the .bak rotation, so the next saves cannot
+                // replace it.
+                try
+                {
+                    File.Copy(cachePath, cachePath + ".unreadable", true);
+                    Logger.LogWarning("Cache illisible, fichier conserve dans fr.xml.unreadable : " + ex.Message);
+                }
+                catch (Exception copyError) { Logger.LogWarning("Cache illisible : " + ex.Message + " ; copie impossible : " + copyError.Message); }
+            }
             var settingsType = ResolveType("XUnity.AutoTranslator.Plugin.Core.Configuration.Settings");
             if (settingsType != null)
                 shutdownField = settingsType.GetField("IsShutdown", BindingFlags.Static | BindingFlags.Public);

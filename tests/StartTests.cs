@@ -71,6 +71,9 @@ namespace ValheimModsFrench.Tests
             game.Start();
             Assert.Contains("[Warning:Valheim Mods French Strict] Cache illisible, fichier conserve", game.Log);
             Assert.Equal("<broken", File.ReadAllText(game.CachePath));
+            game.Host.Run();
+            game.Quit();
+            Assert.Contains(Directory.GetFiles(Path.GetDirectoryName(game.CachePath)), file => File.ReadAllText(file) == "<broken");
         }
 
         [Fact]
