@@ -380,8 +380,7 @@ namespace ValheimModsFrench
                 if (root == null || !root.activeInHierarchy) continue;
                 // TMP and legacy UI text are handled the same way, through their public "text"
                 // property.
-                var types = new[] { textType, legacyTextType };
-                foreach (var type in types)
+                foreach (var type in new[] { textType, legacyTextType })
                 {
                     if (type == null) continue;
                     var property = type.GetProperty("text");
@@ -672,7 +671,7 @@ namespace ValheimModsFrench
                     string text = null;
                     var asset = arg as TextAsset;
                     if (!ReferenceEquals(asset, null))
-                        text = typeof(TextAsset).GetProperty("text").GetValue(asset, null) as string;
+                        text = asset.text;
                     else
                     {
                         var direct = arg as string;
@@ -796,8 +795,8 @@ namespace ValheimModsFrench
                 WarnLimited("Lecture du cache fournisseur reportee : " + ex.GetType().Name);
             }
 
-            var fixedTranslation = diskCache == null ? null : diskCache.Get(source);
-            if (fixedTranslation != null) return fixedTranslation;
+            var cachedTranslation = diskCache == null ? null : diskCache.Get(source);
+            if (cachedTranslation != null) return cachedTranslation;
             var completed = requests.Get(source);
             if (completed != null) return completed;
             // Text already in French is returned as is, so it is never sent to the engine.
@@ -1009,7 +1008,7 @@ namespace ValheimModsFrench
                     // from every mod assembly separately.
                     var itemType = assembly.GetType("ItemManager.Item", false);
                     if (itemType == null) continue;
-                    var items = Member(itemType, "registeredItems") as System.Collections.IEnumerable;
+                    var items = Member(itemType, "registeredItems") as IEnumerable;
                     if (items == null) continue;
                     foreach (var item in items)
                     {
@@ -1025,7 +1024,7 @@ namespace ValheimModsFrench
             }
             // Effects from mod assemblies found in the live effect registry are registered too.
             var db = Member(ResolveType("ObjectDB"), "instance");
-            var effects = Member(db, "m_StatusEffects") as System.Collections.IEnumerable;
+            var effects = Member(db, "m_StatusEffects") as IEnumerable;
             // Only effects whose type lives in a mod assembly are registered; native effects keep
             // the game's own text.
             if (effects != null) foreach (var effect in effects) if (effect != null && modAssemblies.Contains(effect.GetType().Assembly)) RegisterEffect(effect);
